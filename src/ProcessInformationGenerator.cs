@@ -27,6 +27,7 @@ namespace ConsoleShell
 			{
 				attachedProcess = _engine.Attach(process.Id, debugInterfaceVersion);
 				attachedProcess.Go().WaitOne();
+				process.Refresh();
 
 				stackList = GetThreadInfos(attachedProcess, process);
 			}
