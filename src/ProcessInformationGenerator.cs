@@ -59,7 +59,7 @@ namespace ConsoleShell
 			{
 				var threadInfo = dict[thread.Id];
 
-				string line1 = String.Format("{0}, ({1}, {2}, {3}, {4:d} {4:hh:mm:ss.ffff}): {5}", thread.Id, threadInfo.Id, threadInfo.ThreadState, threadInfo.ThreadState == ThreadState.Wait ? (ThreadWaitReason?)threadInfo.WaitReason : null, threadInfo.StartTime, threadInfo.TotalProcessorTime);
+				string threadLine = String.Format("{0}, ({1}, {2}, {3}, {4:d} {4:hh:mm:ss.ffff}): {5}", thread.Id, threadInfo.Id, threadInfo.ThreadState, threadInfo.ThreadState == ThreadState.Wait ? (ThreadWaitReason?)threadInfo.WaitReason : null, threadInfo.StartTime, threadInfo.TotalProcessorTime);
 
 				var sb = new StringBuilder();
 				foreach (MDbgFrame frame in thread.Frames)
@@ -72,14 +72,14 @@ namespace ConsoleShell
 				}
 
 				string stackKey = sb.ToString();
-				List<string> threadIds;
-				if (!stackList.TryGetValue(stackKey, out threadIds))
+				List<string> threadLines;
+				if (!stackList.TryGetValue(stackKey, out threadLines))
 				{
-					threadIds = new List<string>();
-					stackList.Add(stackKey, threadIds);
+					threadLines = new List<string>();
+					stackList.Add(stackKey, threadLines);
 				}
 
-				threadIds.Add(line1);
+				threadLines.Add(threadLine);
 			}
 			return stackList;
 		}
